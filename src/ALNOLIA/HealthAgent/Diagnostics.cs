@@ -238,7 +238,7 @@ public sealed class Journal : IDisposable
         ergebnisse = Count("*.result.json"),
         bestaetigt = Count("*.ack.json"),
         offen = Pending().Count,
-        nicht_zugestellt = Count("*", "nicht-zugestellt"),
+        nicht_zugestellt = Count("*.result.json", "nicht-zugestellt"),
         quarantaene = Count("*", "quarantaene"),
     };
 
