@@ -37,14 +37,8 @@ public class PairingTests
     {
         var good = JournalTests.Settings(retentionDays: 0);
         good.Validate();
-        AgentSettings[] bad =
-        [
-            new() { AgentId = "", ServerUrl = good.ServerUrl, BridgeCertificateSha256 = "AB", ClientCertificatePath = "c", StateDirectory = "s", Interpreters = good.Interpreters },
-            new() { AgentId = "a", ServerUrl = "http://127.0.0.1/", BridgeCertificateSha256 = "AB", ClientCertificatePath = "c", StateDirectory = "s", Interpreters = good.Interpreters },
-            new() { AgentId = "a", ServerUrl = good.ServerUrl, BridgeCertificateSha256 = "AB", ClientCertificatePath = "c", StateDirectory = "s" },
-            new() { AgentId = "a", ServerUrl = good.ServerUrl, BridgeCertificateSha256 = "AB", ClientCertificatePath = "c", StateDirectory = "s", Interpreters = good.Interpreters, MaxOutputCharacters = 0 },
-            new() { AgentId = "a", ServerUrl = good.ServerUrl, BridgeCertificateSha256 = "AB", ClientCertificatePath = "c", StateDirectory = "s", Interpreters = good.Interpreters, RetentionDays = -1 },
-        ];
+        AgentSettings[] bad = [good with { AgentId = "" }, good with { ServerUrl = "http://127.0.0.1/" }, good with { Interpreters = new() },
+            good with { MaxOutputCharacters = 0 }, good with { RetentionDays = -1 }];
         Assert.All(bad, s => Assert.Throws<InvalidDataException>(s.Validate));
     }
 }

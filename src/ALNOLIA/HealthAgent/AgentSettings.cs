@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ALNOLIA.HealthAgent;
 
 /// <summary>Inhalt von config.json, geschrieben beim Koppeln, gelesen beim Dienststart.</summary>
-public sealed class AgentSettings
+public sealed record AgentSettings
 {
     public string AgentId { get; init; } = "";
     public string DeviceName { get; init; } = "";
