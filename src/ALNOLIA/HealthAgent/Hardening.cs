@@ -79,4 +79,3 @@ public static class Hardening
                 $"Der Ordner {directory} ist für alle Benutzer zugänglich und konnte nicht abgesichert werden. Setup erneut ausführen.");
     }
 }
-#pragma warning restore CA1416
